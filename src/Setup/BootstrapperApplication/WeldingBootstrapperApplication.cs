@@ -538,8 +538,20 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             }
         }
 
+        /// <summary>
+        /// Sets an engine string variable for each Name=Value argument; the engine's own switches
+        /// (starting with / or -) are left alone.
+        /// </summary>
         private void ParseCommandLine()
         {
+            foreach (string argument in this.Command.GetCommandLineArgs())
+            {
+                int index = argument.IndexOf('=');
+                if (index > 0 && argument[0] != '/' && argument[0] != '-')
+                {
+                    this.Engine.StringVariables[argument.Substring(0, index)] = argument.Substring(index + 1);
+                }
+            }
         }
 
 
