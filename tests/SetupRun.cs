@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using BurnStandIn;
@@ -77,16 +79,73 @@ namespace draraLix.Welding.Setup.Tests
         }
 
         /// <summary>
-        /// Clicks a control of the current page, on the wizard's thread.
+        /// Clicks a button of the current page on the wizard's thread, without waiting for what the
+        /// click does (it may show a message box).
         /// </summary>
         public void Click(string name)
         {
-            this.OnUi(form => ((Button)this.Control(form, name)).PerformClick());
+            InstallWizardForm form = this.Form;
+            var button = (Button)this.OnUi(f => this.Control(f, name));
+            form.BeginInvoke(new Action(button.PerformClick));
         }
 
         public Control Control(InstallWizardForm form, string name)
         {
             return form.Controls.Find("pageContainerPanel", true)[0].Controls[0].Controls.Find(name, true).Single();
+        }
+
+        /// <summary>
+        /// Answers the message box that the wizard shows with one of its buttons, and returns its text.
+        /// </summary>
+        public string Answer(string button)
+        {
+            Form box = null;
+            WaitFor(() => (box = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null, "a message box");
+            return (string)box.Invoke(new Func<string>(() =>
+            {
+                string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                box.Controls.OfType<Button>().First(b => b.Text.Replace("&", string.Empty) == button).PerformClick();
+                return text;
+            }));
+        }
+
+        /// <summary>
+        /// Runs the bundle's executable as a user does, in its own process, with the given state
+        /// folder; returns its exit code. The runs that need no answers go this way: Mono's Windows
+        /// Forms keeps one synchronization context an AppDomain, so a second application in the
+        /// tests' AppDomain cannot Send to its own thread.
+        /// </summary>
+        public static int RunProcess(string stateFolder, params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", "Setup.exe /log \"" + Path.Combine(stateFolder, "setup.log") + "\" " + string.Join(" ", args))
+            {
+                WorkingDirectory = BundleFolder,
+                UseShellExecute = false,
+            };
+            start.EnvironmentVariables[StandInEngine.StateFolderVariable] = stateFolder;
+            using (Process process = Process.Start(start))
+            {
+                Assert.True(process.WaitForExit(60000), "Setup.exe did not exit");
+                return process.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// Registers a bundle in the state folder: this bundle with its version and packages, or a
+        /// related one of another version.
+        /// </summary>
+        public static void Register(string stateFolder, string version, bool thisBundle, params string[] packages)
+        {
+            BundleData bundle = BundleData.Load(BundleFolder);
+            var registration = new Registration { Id = thisBundle ? bundle.Id : "{" + Guid.NewGuid() + "}", UpgradeCode = bundle.UpgradeCode, Version = new Version(version) };
+            registration.Packages.UnionWith(packages);
+            registration.Write(stateFolder);
+        }
+
+        public static Registration Registered(string stateFolder)
+        {
+            string id = BundleData.Load(BundleFolder).Id;
+            return Registration.ReadAll(stateFolder).SingleOrDefault(r => r.Id == id);
         }
 
         /// <summary>

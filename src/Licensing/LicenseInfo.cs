@@ -363,7 +363,8 @@ namespace draraLix.Welding.Licensing
 		public string ToString(string format, IFormatProvider formatProvider)
 		{
 			Base64FormattingOptions options = GetFormattingOptions(format);
-			string result = Convert.ToBase64String(_originalEncryptedBytes, options);
+			// A license built with the constructor was not read from a key, so it has no key text.
+			string result = Convert.ToBase64String(_originalEncryptedBytes ?? new byte[0], options);
 			return result;
 		}
 

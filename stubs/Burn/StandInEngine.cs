@@ -70,6 +70,8 @@ namespace BurnStandIn
             _application = application;
             new Thread(() =>
             {
+                // The engine calls back in the bundle's language.
+                Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo((string)_variables["BACulture"]);
                 foreach (Action work in _work.GetConsumingEnumerable())
                 {
                     try
