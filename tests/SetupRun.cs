@@ -24,9 +24,14 @@ namespace draraLix.Welding.Setup.Tests
         public static readonly string BundleFolder = Path.GetDirectoryName(typeof(WeldingBootstrapperApplication).Assembly.Location);
 
         public SetupRun(string stateFolder, params string[] args)
+            : this(stateFolder, BundleFolder, args)
+        {
+        }
+
+        public SetupRun(string stateFolder, string bundleFolder, string[] args)
         {
             this.StateFolder = stateFolder;
-            this.Engine = new StandInEngine(BundleFolder, Path.Combine(stateFolder, "setup.log"), stateFolder);
+            this.Engine = new StandInEngine(bundleFolder, Path.Combine(stateFolder, "setup.log"), stateFolder);
             Command command = BundleCommandLine.Parse(args).ToCommand();
             this.Application = (WeldingBootstrapperApplication)new BootstrapperApplicationFactory().Create(this.Engine, ref command);
             this.Engine.Start(this.Application);
@@ -38,6 +43,36 @@ namespace draraLix.Welding.Setup.Tests
             string folder = Path.Combine(Path.GetTempPath(), "setup-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+
+        /// <summary>
+        /// A copy of the bundle folder, for runs that change it.
+        /// </summary>
+        public static string CopyBundle()
+        {
+            string folder = NewStateFolder();
+            foreach (string file in Directory.GetFiles(BundleFolder))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            return folder;
+        }
+
+        /// <summary>
+        /// Goes from the license agreement to the ready page, with a local-setup license set where
+        /// the key page sets it.
+        /// </summary>
+        public void GoToReadyPage()
+        {
+            this.WaitForPage<InstallIntroPage>();
+            this.OnUi(form => ((CheckBox)this.Control(form, "agreeCheckBox")).Checked = true);
+            this.Click("installButton");
+            this.WaitForPage<LicenseKeyPage>();
+            this.Application.License = LicensingTests.MakeLicense(Licensing.Edition.Profi, DateTime.UtcNow, DateTime.MinValue);
+            this.OnUi(form => form.NextPage());
+            this.WaitForPage<LicenseSummaryPage>();
+            this.Click("nextButton");
+            this.WaitForPage<InstallReadyPage>();
         }
 
         public string StateFolder { get; }
@@ -117,9 +152,14 @@ namespace draraLix.Welding.Setup.Tests
         /// </summary>
         public static int RunProcess(string stateFolder, params string[] args)
         {
+            return RunProcessIn(BundleFolder, stateFolder, args);
+        }
+
+        public static int RunProcessIn(string bundleFolder, string stateFolder, params string[] args)
+        {
             var start = new ProcessStartInfo("mono", "Setup.exe /log \"" + Path.Combine(stateFolder, "setup.log") + "\" " + string.Join(" ", args))
             {
-                WorkingDirectory = BundleFolder,
+                WorkingDirectory = bundleFolder,
                 UseShellExecute = false,
             };
             start.EnvironmentVariables[StandInEngine.StateFolderVariable] = stateFolder;
