@@ -80,7 +80,8 @@ namespace draraLix.Welding.Setup.Tests
 
             using (var run = new SetupRun(state, bundle, new string[0]))
             {
-                run.GoToReadyPage();
+                run.GoPastLicense();
+                run.WaitForPage<InstallReadyPage>();
                 run.Click("nextButton");
 
                 Assert.Contains("WeldingProcess32.msi", run.Answer("Cancel"));
@@ -100,7 +101,8 @@ namespace draraLix.Welding.Setup.Tests
             using (var run = new SetupRun(state))
             {
                 run.Application.ExecuteProgress += (sender, e) => answered.Wait(30000);
-                run.GoToReadyPage();
+                run.GoPastLicense();
+                run.WaitForPage<InstallReadyPage>();
                 run.Click("nextButton");
                 run.WaitForPage<InstallProgressPage>();
                 run.Click("cancelButton");

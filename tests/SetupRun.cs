@@ -59,20 +59,19 @@ namespace draraLix.Welding.Setup.Tests
         }
 
         /// <summary>
-        /// Goes from the license agreement to the ready page, with a local-setup license set where
-        /// the key page sets it.
+        /// Goes from the license agreement past the license summary, with a license set where the
+        /// key page sets it: a local-setup one goes on to the ready page, another to server setup.
         /// </summary>
-        public void GoToReadyPage()
+        public void GoPastLicense(bool localSetup = true)
         {
             this.WaitForPage<InstallIntroPage>();
             this.OnUi(form => ((CheckBox)this.Control(form, "agreeCheckBox")).Checked = true);
             this.Click("installButton");
             this.WaitForPage<LicenseKeyPage>();
-            this.Application.License = LicensingTests.MakeLicense(Licensing.Edition.Profi, DateTime.UtcNow, DateTime.MinValue);
+            this.Application.License = LicensingTests.MakeLicense(Licensing.Edition.Profi, DateTime.UtcNow, DateTime.MinValue, localSetup);
             this.OnUi(form => form.NextPage());
             this.WaitForPage<LicenseSummaryPage>();
             this.Click("nextButton");
-            this.WaitForPage<InstallReadyPage>();
         }
 
         public string StateFolder { get; }
