@@ -509,6 +509,13 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                         }
                     }, null);
                 }
+                else // no one to ask: lay out into the current directory.
+                {
+                    this._syncContext.Send(delegate(object state)
+                    {
+                        this.Plan(this.Command.Action);
+                    }, null);
+                }
             }
             else
             {
