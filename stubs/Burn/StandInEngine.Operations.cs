@@ -397,12 +397,8 @@ namespace BurnStandIn
         /// </summary>
         private int Layout()
         {
-            string folder;
-            lock (_variables)
-            {
-                object value;
-                folder = _variables.TryGetValue("WixBundleLayoutDirectory", out value) ? (string)value : Directory.GetCurrentDirectory();
-            }
+            object value;
+            string folder = this.TryGetVariable("WixBundleLayoutDirectory", out value) ? (string)value : Directory.GetCurrentDirectory();
             this.Log(LogLevel.Standard, "Layout into " + folder);
             int hr = this.Cache(_bundle.Packages, folder);
             if (Succeeded(hr))

@@ -111,12 +111,9 @@ namespace BurnStandIn
         {
             pllValue = 0;
             object value;
-            lock (_variables)
+            if (!this.TryGetVariable(wzVariable, out value))
             {
-                if (!_variables.TryGetValue(wzVariable, out value))
-                {
-                    return E_NOTFOUND;
-                }
+                return E_NOTFOUND;
             }
             if (value is long)
             {
@@ -129,12 +126,9 @@ namespace BurnStandIn
         public int GetVariableString(string wzVariable, IntPtr wzValue, ref int pcchValue)
         {
             object value;
-            lock (_variables)
+            if (!this.TryGetVariable(wzVariable, out value))
             {
-                if (!_variables.TryGetValue(wzVariable, out value))
-                {
-                    return E_NOTFOUND;
-                }
+                return E_NOTFOUND;
             }
             string text = Convert.ToString(value, CultureInfo.InvariantCulture);
             if (wzValue == IntPtr.Zero || pcchValue <= text.Length)
@@ -152,12 +146,9 @@ namespace BurnStandIn
         {
             pqwValue = 0;
             object value;
-            lock (_variables)
+            if (!this.TryGetVariable(wzVariable, out value))
             {
-                if (!_variables.TryGetValue(wzVariable, out value))
-                {
-                    return E_NOTFOUND;
-                }
+                return E_NOTFOUND;
             }
             Version version = value as Version;
             if (version == null && !Version.TryParse(value as string, out version))
@@ -287,6 +278,14 @@ namespace BurnStandIn
         }
 
         #endregion
+
+        private bool TryGetVariable(string name, out object value)
+        {
+            lock (_variables)
+            {
+                return _variables.TryGetValue(name, out value);
+            }
+        }
 
         private static long VersionToLong(Version version)
         {
