@@ -78,14 +78,23 @@ namespace draraLix.Welding.Setup.Tests
         public StandInEngine Engine { get; }
         public WeldingBootstrapperApplication Application { get; }
 
-        public string Log => File.ReadAllText(this.Engine.LogFile);
+        public string Log
+        {
+            get
+            {
+                using (var log = new StreamReader(new FileStream(this.Engine.LogFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return log.ReadToEnd();
+                }
+            }
+        }
 
         public InstallWizardForm Form
         {
             get
             {
                 InstallWizardForm form = null;
-                WaitFor(() => (form = System.Windows.Forms.Application.OpenForms.OfType<InstallWizardForm>().FirstOrDefault()) != null, "the wizard");
+                WaitFor(() => (form = System.Windows.Forms.Application.OpenForms.OfType<InstallWizardForm>().FirstOrDefault()) != null && form.Visible, "the wizard");
                 return form;
             }
         }
@@ -106,8 +115,13 @@ namespace draraLix.Welding.Setup.Tests
 
         public BasePage CurrentPage => this.OnUi(form => (BasePage)form.Controls.Find("pageContainerPanel", true)[0].Controls.Cast<Control>().FirstOrDefault());
 
+        /// <summary>
+        /// Waits for a page, once the application has taken in the detection: until then the wizard
+        /// may still switch to the page that the detection gives.
+        /// </summary>
         public TPage WaitForPage<TPage>() where TPage : BasePage
         {
+            WaitFor(() => this.Log.Contains("Detect complete"), "the detection");
             WaitFor(() => this.CurrentPage is TPage, typeof(TPage).Name);
             return (TPage)this.CurrentPage;
         }

@@ -38,5 +38,44 @@ namespace draraLix.Welding.Setup.Tests
                 }
             }
         }
+
+        [Fact]
+        public void KeyPageTakesNextOnlyFromAKeyThatParses()
+        {
+            using (var run = new SetupRun(SetupRun.NewStateFolder()))
+            {
+                run.WaitForPage<InstallIntroPage>();
+                run.OnUi(form => ((CheckBox)run.Control(form, "agreeCheckBox")).Checked = true);
+                run.Click("installButton");
+                run.WaitForPage<LicenseKeyPage>();
+                run.Application.License = LicensingTests.MakeLicense(Licensing.Edition.Profi, DateTime.UtcNow, DateTime.MinValue);
+
+                run.OnUi(form => run.Control(form, "licenseKeyTextBox").Text = "not a license key");
+
+                Assert.Null(run.Application.License);
+                Assert.False(run.OnUi(form => run.Control(form, "nextButton").Enabled));
+            }
+        }
+
+        [Theory]
+        [InlineData(Licensing.Edition.Trial, 0, "Profi", "", true)]
+        [InlineData(Licensing.Edition.Wpqr, 0, "Wpqr", "Unlimited", false)]
+        [InlineData(Licensing.Edition.Construct, 25, "Construct", "25", false)]
+        public void SummaryShowsOwnerEditionLimitAndTrial(Licensing.Edition edition, int limit, string shownEdition, string shownLimit, bool trial)
+        {
+            var restrictions = new Licensing.LicenseRestrictions { Edition = edition, MaxPatriotUsers = limit, LocalSetup = true, ValidTo = DateTime.UtcNow.AddDays(30) };
+            using (var run = new SetupRun(SetupRun.NewStateFolder()))
+            {
+                run.WaitForPage<InstallIntroPage>();
+                run.Application.License = new Licensing.LicenseInfo("Welding Ltd", DateTime.UtcNow, restrictions);
+                run.OnUi(form => form.SetPage(new LicenseSummaryPage { Wizard = form }));
+
+                Assert.Equal("Welding Ltd", run.OnUi(form => run.Control(form, "ownerLabel").Text));
+                Assert.Equal(shownEdition, run.OnUi(form => run.Control(form, "editionLabel").Text));
+                Assert.Equal(shownLimit, run.OnUi(form => run.Control(form, "maxUsersLabel").Text));
+                Assert.Equal(trial, run.OnUi(form => run.Control(form, "trialWarningLabel").Visible));
+                Assert.Equal(trial ? run.OnUi(form => restrictions.ValidTo.ToString("d")) : null, run.OnUi(form => run.Control(form, "trialExpirationDateLabel").Visible ? run.Control(form, "trialExpirationDateLabel").Text : null));
+            }
+        }
     }
 }

@@ -42,6 +42,7 @@ namespace BurnStandIn
                 this.Log(LogLevel.Error, "Failed to read the registration. " + ex.Message);
                 _application.OnDetectBegin(false, _bundle.Packages.Count);
                 _application.OnDetectComplete(HresultFromWin32(ERROR_INVALID_DATA));
+                this.Log(LogLevel.Standard, "Detect complete: failed.");
                 return;
             }
 
@@ -71,8 +72,8 @@ namespace BurnStandIn
                 _application.OnDetectPackageComplete(package.Id, S_OK, state);
             }
 
-            this.Log(LogLevel.Standard, "Detect complete.");
             _application.OnDetectComplete(S_OK);
+            this.Log(LogLevel.Standard, "Detect complete.");
         }
 
         /// <summary>

@@ -178,7 +178,11 @@ namespace BurnStandIn
         {
             lock (_logLock)
             {
-                File.AppendAllText(this.LogFile, string.Format("[{0:HH:mm:ss.fff}] {1}: {2}{3}", DateTime.Now, level, wzMessage, Environment.NewLine));
+                // Others may read the log while it is written.
+                using (var log = new StreamWriter(new FileStream(this.LogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                {
+                    log.WriteLine("[{0:HH:mm:ss.fff}] {1}: {2}", DateTime.Now, level, wzMessage);
+                }
             }
         }
 
