@@ -113,7 +113,12 @@ namespace draraLix.Welding.Setup.Tests
             this.OnUi(form => { action(form); return 0; });
         }
 
-        public BasePage CurrentPage => this.OnUi(form => (BasePage)form.Controls.Find("pageContainerPanel", true)[0].Controls.Cast<Control>().FirstOrDefault());
+        public BasePage CurrentPage => this.OnUi(Page);
+
+        private static BasePage Page(InstallWizardForm form)
+        {
+            return (BasePage)form.Controls.Find("pageContainerPanel", true)[0].Controls.Cast<Control>().FirstOrDefault();
+        }
 
         /// <summary>
         /// Waits for a page, once the application has taken in the detection: until then the wizard
@@ -139,7 +144,7 @@ namespace draraLix.Welding.Setup.Tests
 
         public Control Control(InstallWizardForm form, string name)
         {
-            return form.Controls.Find("pageContainerPanel", true)[0].Controls[0].Controls.Find(name, true).Single();
+            return Page(form).Controls.Find(name, true).Single();
         }
 
         /// <summary>
