@@ -306,7 +306,7 @@ namespace BurnStandIn
                 }
                 if (packages[i].Value == ActionState.Uninstall)
                 {
-                    packages[i].Key.Payloads.ToList().ForEach(p => File.Delete(Path.Combine(this.CacheFolder, p.Name)));
+                    this.RemoveFromCache(packages[i].Key);
                 }
                 this.Log(LogLevel.Standard, string.Format("Executed package {0}: {1}, 0x{2:X8}.", id, packages[i].Value, hr));
                 _application.OnExecutePackageComplete(id, hr, ApplyRestart.None, (int)Result.None);
@@ -326,10 +326,15 @@ namespace BurnStandIn
                 _application.OnExecutePackageBegin(package.Key.Id, false);
                 if (package.Value == ActionState.Install)
                 {
-                    package.Key.Payloads.ToList().ForEach(p => File.Delete(Path.Combine(this.CacheFolder, p.Name)));
+                    this.RemoveFromCache(package.Key);
                 }
                 _application.OnExecutePackageComplete(package.Key.Id, S_OK, ApplyRestart.None, (int)Result.None);
             }
+        }
+
+        private void RemoveFromCache(PackageData package)
+        {
+            package.Payloads.ToList().ForEach(p => File.Delete(Path.Combine(this.CacheFolder, p.Name)));
         }
 
         /// <summary>
