@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Windows.Forms;
 using draraLix.Welding.Licensing;
 using draraLix.Welding.Setup.BootstrapperApplication;
 using Xunit;
@@ -35,10 +34,7 @@ namespace draraLix.Welding.Setup.Tests
                 run.WaitForPage<InstallIntroPage>();
                 Assert.False(run.OnUi(form => run.Control(form, "installButton").Enabled));
 
-                run.OnUi(form => ((CheckBox)run.Control(form, "agreeCheckBox")).Checked = true);
-                run.Click("installButton");
-
-                run.WaitForPage<LicenseKeyPage>();
+                run.GoToKeyPage();
             }
         }
 
@@ -67,14 +63,7 @@ namespace draraLix.Welding.Setup.Tests
 
             using (var run = new SetupRun(state, "WpCustom=from the command line"))
             {
-                run.WaitForPage<InstallIntroPage>();
-                run.OnUi(form => ((CheckBox)run.Control(form, "agreeCheckBox")).Checked = true);
-                run.Click("installButton");
-                run.WaitForPage<LicenseKeyPage>();
-                run.Application.License = new LicenseInfo("Owner", DateTime.UtcNow, restrictions);
-                run.OnUi(form => form.NextPage());
-                run.WaitForPage<LicenseSummaryPage>();
-                run.Click("nextButton");
+                run.GoPastLicense(new LicenseInfo("Owner", DateTime.UtcNow, restrictions));
                 run.WaitForPage<ServerSetupPage>();
                 run.OnUi(form =>
                 {

@@ -59,16 +59,29 @@ namespace draraLix.Welding.Setup.Tests
         }
 
         /// <summary>
-        /// Goes from the license agreement past the license summary, with a license set where the
-        /// key page sets it: a local-setup one goes on to the ready page, another to server setup.
+        /// Accepts the license agreement and goes on to the key page.
         /// </summary>
-        public void GoPastLicense(bool localSetup = true)
+        public void GoToKeyPage()
         {
             this.WaitForPage<InstallIntroPage>();
             this.OnUi(form => ((CheckBox)this.Control(form, "agreeCheckBox")).Checked = true);
             this.Click("installButton");
             this.WaitForPage<LicenseKeyPage>();
-            this.Application.License = LicensingTests.MakeLicense(Licensing.Edition.Profi, DateTime.UtcNow, DateTime.MinValue, localSetup);
+        }
+
+        /// <summary>
+        /// Goes from the license agreement past the license summary, with a license set where the
+        /// key page sets it: a local-setup one goes on to the ready page, another to server setup.
+        /// </summary>
+        public void GoPastLicense(bool localSetup = true)
+        {
+            this.GoPastLicense(LicensingTests.MakeLicense(Licensing.Edition.Profi, DateTime.UtcNow, DateTime.MinValue, localSetup));
+        }
+
+        public void GoPastLicense(Licensing.LicenseInfo license)
+        {
+            this.GoToKeyPage();
+            this.Application.License = license;
             this.OnUi(form => form.NextPage());
             this.WaitForPage<LicenseSummaryPage>();
             this.Click("nextButton");

@@ -44,10 +44,7 @@ namespace draraLix.Welding.Setup.Tests
         {
             using (var run = new SetupRun(SetupRun.NewStateFolder()))
             {
-                run.WaitForPage<InstallIntroPage>();
-                run.OnUi(form => ((CheckBox)run.Control(form, "agreeCheckBox")).Checked = true);
-                run.Click("installButton");
-                run.WaitForPage<LicenseKeyPage>();
+                run.GoToKeyPage();
                 run.Application.License = LicensingTests.MakeLicense(Licensing.Edition.Profi, DateTime.UtcNow, DateTime.MinValue);
 
                 run.OnUi(form => run.Control(form, "licenseKeyTextBox").Text = "not a license key");

@@ -247,16 +247,16 @@ namespace SqlServerStandIn
 
             login = user;
             database = requested;
-            WriteEnvChange(reply, 1, Unicode(requested, true), Unicode("master", true));
+            WriteEnvChange(reply, 1, Unicode(requested), Unicode("master"));
             WriteEnvChange(reply, 7, Prefixed(Collation), new byte[] { 0 });
             var ack = new MemoryStream();
             ack.WriteByte(1); // SQL_TSQL
             ack.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 }, 0, 4); // TDS 7.4
-            byte[] name = Unicode("SQL Server stand-in", true);
+            byte[] name = Unicode("SQL Server stand-in");
             ack.Write(name, 0, name.Length);
             ack.Write(new byte[] { 15, 0, 0x07, 0xD0 }, 0, 4);
             WriteToken(reply, 0xAD, ack.ToArray());
-            WriteEnvChange(reply, 4, Unicode(PacketSize.ToString(), true), Unicode(PacketSize.ToString(), true));
+            WriteEnvChange(reply, 4, Unicode(PacketSize.ToString()), Unicode(PacketSize.ToString()));
             WriteDone(reply, 0xFD, 0x00, 0);
         }
 
@@ -332,7 +332,7 @@ namespace SqlServerStandIn
             var metadata = new MemoryStream();
             metadata.Write(new byte[] { 1, 0, 0, 0, 0, 0, 0x01, 0x00, 0xE7, 0x00, 0x01 }, 0, 11);
             metadata.Write(Collation, 0, Collation.Length);
-            byte[] column = Unicode("permission_name", true);
+            byte[] column = Unicode("permission_name");
             metadata.Write(column, 0, column.Length);
             reply.WriteByte(0x81);
             reply.Write(metadata.ToArray(), 0, (int)metadata.Length);
@@ -394,7 +394,7 @@ namespace SqlServerStandIn
             WriteLittleEndian(error, text.Length, 2);
             byte[] message = Encoding.Unicode.GetBytes(text);
             error.Write(message, 0, message.Length);
-            byte[] server = Unicode("localhost", true);
+            byte[] server = Unicode("localhost");
             error.Write(server, 0, server.Length);
             error.WriteByte(0); // procedure name
             WriteLittleEndian(error, 1, 4); // line number
@@ -422,12 +422,11 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// UTF-16 text, with its length in characters as one byte in front (B_VARCHAR) when asked.
+        /// UTF-16 text with its length in characters as one byte in front (B_VARCHAR).
         /// </summary>
-        private static byte[] Unicode(string text, bool prefixed)
+        private static byte[] Unicode(string text)
         {
-            byte[] bytes = Encoding.Unicode.GetBytes(text);
-            return prefixed ? new[] { (byte)text.Length }.Concat(bytes).ToArray() : bytes;
+            return new[] { (byte)text.Length }.Concat(Encoding.Unicode.GetBytes(text)).ToArray();
         }
 
         private static byte[] Prefixed(byte[] data)
