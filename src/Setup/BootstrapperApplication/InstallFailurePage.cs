@@ -60,9 +60,15 @@
         /*
           Show the error message.
         */
-        string errorMessage = new Win32Exception(BootstrapperApplication.InstallResult).Message;
-        // Win32Exception turns the code into system message text. A period is added only when
-        // missing, so the label always ends with exactly one.
+        int result = BootstrapperApplication.InstallResult;
+        // An HRESULT of the Win32 facility (0x8007xxxx) carries a Win32 error code, which
+        // Win32Exception turns into system message text. A period is added only when missing, so
+        // the label always ends with exactly one.
+        if ((result & 0xFFFF0000) == 0x80070000)
+        {
+          result &= 0xFFFF;
+        }
+        string errorMessage = new Win32Exception(result).Message;
         if (!errorMessage.EndsWith(".", StringComparison.Ordinal))
         {
           errorMessage += ".";

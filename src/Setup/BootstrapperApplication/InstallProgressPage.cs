@@ -59,6 +59,13 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
         /// </summary>
         private void SetProgressLabel(string packageId)
         {
+            // The engine calls back on its own thread; controls are changed on the page's.
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Action(() => this.SetProgressLabel(packageId)));
+                return;
+            }
+
             string currentPackage = null;
 
             try
@@ -96,6 +103,12 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
 
         private void BootstrapperApplication_Progress(object sender, ProgressEventArgs e)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Action(() => this.BootstrapperApplication_Progress(sender, e)));
+                return;
+            }
+
             // ProgressBar.Value throws outside Minimum..Maximum, so the percentage must fit the
             // range set in the resources.
             this.installProgressBar.Value = e.OverallPercentage;
@@ -104,6 +117,12 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
 
         private void BootstrapperApplication_CanceledChanged(object sender, EventArgs e)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Action(() => this.BootstrapperApplication_CanceledChanged(sender, e)));
+                return;
+            }
+
             this.cancelButton.Enabled = !this.BootstrapperApplication.IsCanceled;
         }
 
