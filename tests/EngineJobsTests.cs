@@ -23,8 +23,19 @@ namespace draraLix.Welding.Setup.Tests
             }
         }
 
+        [Fact]
+        public void LayoutIntoAFolderThatCannotBeMadeEndsOnTheFailurePage()
+        {
+            string state = SetupRun.NewStateFolder();
+
+            Assert.NotEqual(0, SetupRun.RunProcess(state, "/layout", "/dev/null/layout", "/passive"));
+
+            Assert.Contains("Setting installation wizard page to InstallFailurePage", File.ReadAllText(Path.Combine(state, "setup.log")));
+        }
+
         [Theory]
         [InlineData("2.0.0.0", UpdateState.Available, 1)]
+        [InlineData("0.9.0.0 1.3.0.0", UpdateState.Available, 1)]
         [InlineData("1.0.0.0", UpdateState.Current, 1)]
         [InlineData(null, UpdateState.Failed, 2)]
         public void UpdateFeedIsChecked(string feedVersion, UpdateState expected, int detections)
@@ -37,10 +48,10 @@ namespace draraLix.Welding.Setup.Tests
             {
                 XNamespace atom = "http://www.w3.org/2005/Atom";
                 XNamespace syndication = "http://appsyndication.org/2006/appsyn";
-                new XDocument(new XElement(atom + "feed", new XElement(atom + "entry",
-                    new XElement(atom + "title", "Welding " + feedVersion),
-                    new XElement(syndication + "version", feedVersion),
-                    new XElement(atom + "link", new XAttribute("rel", "enclosure"), new XAttribute("href", "file:///updates/Setup.exe"), new XAttribute("length", 4321)))))
+                new XDocument(new XElement(atom + "feed", feedVersion.Split(' ').Select(version => new XElement(atom + "entry",
+                    new XElement(atom + "title", "Welding " + version),
+                    new XElement(syndication + "version", version),
+                    new XElement(atom + "link", new XAttribute("rel", "enclosure"), new XAttribute("href", "file:///updates/" + version + "/Setup.exe"), new XAttribute("length", 4321))))))
                     .Save(Path.Combine(bundle, "feed.xml"));
             }
 
@@ -49,7 +60,7 @@ namespace draraLix.Welding.Setup.Tests
                 run.WaitForPage<InstallIntroPage>();
                 SetupRun.WaitFor(() => run.Application.UpdateState == expected, expected.ToString());
                 SetupRun.WaitFor(() => run.Log.Split('\n').Count(line => line.Contains("Detect complete")) == detections, "detection");
-                Assert.Equal(expected == UpdateState.Available ? "file:///updates/Setup.exe 4321" : null, run.Engine.Update);
+                Assert.Equal(expected == UpdateState.Available ? "file:///updates/" + feedVersion.Split(' ').Last() + "/Setup.exe 4321" : null, run.Engine.Update);
             }
         }
 
@@ -87,7 +98,7 @@ namespace draraLix.Welding.Setup.Tests
                 Assert.Contains("WeldingProcess32.msi", run.Answer("Cancel"));
                 run.WaitForPage<InstallFailurePage>();
                 Assert.True(run.OnUi(form => run.Control(form, "errorMessageLabel").Visible));
-                Assert.NotEqual(string.Empty, run.OnUi(form => run.Control(form, "errorMessageLabel").Text));
+                Assert.Equal("Cannot find the specified file.", run.OnUi(form => run.Control(form, "errorMessageLabel").Text));
             }
 
             Assert.Null(SetupRun.Registered(state));

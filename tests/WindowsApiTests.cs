@@ -14,6 +14,7 @@ namespace draraLix.Welding.Setup.Tests
 
             Assert.True(UacHelper.IsPlatformSupported);
             Assert.Equal(root, UacHelper.IsProcessElevated);
+            Assert.Equal(root, UacHelper.IsUserInAdminGroup);
             Assert.Equal(root ? 0x3000 : 0x2000, UacHelper.GetProcessIntegrityLevel());
         }
 

@@ -99,7 +99,9 @@ namespace BurnStandIn
             {
                 XNamespace atom = "http://www.w3.org/2005/Atom";
                 XNamespace syndication = "http://appsyndication.org/2006/appsyn";
-                foreach (XElement entry in XDocument.Load(feed).Root.Elements(atom + "entry"))
+                // Burn hands the feed's entries newest first; Ok (take this one) and Cancel both
+                // stop, only NoAction (None) asks for the next.
+                foreach (XElement entry in XDocument.Load(feed).Root.Elements(atom + "entry").OrderByDescending(e => new Version((string)e.Element(syndication + "version"))))
                 {
                     XElement link = entry.Elements(atom + "link").First(l => (string)l.Attribute("rel") == "enclosure");
                     XElement content = entry.Element(atom + "content");
@@ -107,7 +109,7 @@ namespace BurnStandIn
                     this.Log(LogLevel.Standard, string.Format("Update feed entry: version {0} at {1}.", version, (string)link.Attribute("href")));
                     if (_application.OnDetectUpdate((string)link.Attribute("href"), (long?)link.Attribute("length") ?? 0, VersionToLong(version),
                         (string)entry.Element(atom + "title"), (string)entry.Element(atom + "summary"),
-                        (string)content?.Attribute("type"), (string)content, (int)Result.Ok) == Result.Cancel)
+                        (string)content?.Attribute("type"), (string)content, (int)Result.Ok) != Result.None)
                     {
                         break;
                     }
@@ -155,25 +157,36 @@ namespace BurnStandIn
             this.Log(LogLevel.Standard, "Apply begin.");
             var executed = new List<KeyValuePair<PackageData, ActionState>>();
             int hr = _application.OnApplyBegin() == Result.Cancel ? UserExit : S_OK;
-            if (Succeeded(hr) && _plannedAction == LaunchAction.Layout)
+            try
             {
-                hr = this.Layout();
+                if (Succeeded(hr) && _plannedAction == LaunchAction.Layout)
+                {
+                    hr = this.Layout();
+                }
+                else if (Succeeded(hr))
+                {
+                    hr = this.Cache(_plan.Where(p => p.Value == ActionState.Install).Select(p => p.Key).ToList(), this.CacheFolder);
+                    if (Succeeded(hr))
+                    {
+                        hr = this.Execute(executed);
+                    }
+                    if (Succeeded(hr))
+                    {
+                        hr = this.Register(executed);
+                    }
+                    if (!Succeeded(hr))
+                    {
+                        this.Rollback(executed);
+                    }
+                }
             }
-            else if (Succeeded(hr))
+            catch (Exception ex)
             {
-                hr = this.Cache(_plan.Where(p => p.Value == ActionState.Install).Select(p => p.Key).ToList(), this.CacheFolder);
-                if (Succeeded(hr))
-                {
-                    hr = this.Execute(executed);
-                }
-                if (Succeeded(hr))
-                {
-                    hr = this.Register(executed);
-                }
-                if (!Succeeded(hr))
-                {
-                    this.Rollback(executed);
-                }
+                // A failure inside the work still completes the apply, with its HRESULT (Mono puts
+                // an errno, no failure code, into some I/O exceptions' HResult).
+                this.Log(LogLevel.Error, "Apply failed. " + ex.Message);
+                hr = ex.HResult < 0 ? ex.HResult : HresultFromWin32(ERROR_INSTALL_FAILURE);
+                this.Rollback(executed);
             }
             this.Log(LogLevel.Standard, string.Format("Apply complete: 0x{0:X8}.", hr));
             _application.OnApplyComplete(hr, ApplyRestart.None);

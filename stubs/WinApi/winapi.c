@@ -15,7 +15,6 @@ typedef int BOOL;
 typedef uint32_t DWORD;
 typedef uint16_t WCHAR;
 
-#define ERROR_INVALID_HANDLE 6
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_INVALID_PARAMETER 87
 #define BCM_SETSHIELD 0x160C
@@ -29,31 +28,21 @@ typedef uint16_t WCHAR;
 #define SECURITY_MANDATORY_MEDIUM_RID 0x2000
 #define SECURITY_MANDATORY_HIGH_RID 0x3000
 
-#define TOKEN_MAGIC 0x6E6B6F54 /* "Tokn" */
-
-/* An access token: the user it stands for. */
-typedef struct { uint32_t magic; uid_t uid; } token_t;
-
 /* SID with one sub-authority, laid out as Windows lays it out. */
 typedef struct { uint8_t revision; uint8_t count; uint8_t authority[6]; uint32_t sub_authority[1]; } sid_t;
 
 /* TOKEN_MANDATORY_LABEL: SID_AND_ATTRIBUTES { PSID Sid; DWORD Attributes; } */
 typedef struct { void *sid; DWORD attributes; } mandatory_label_t;
 
-static token_t *new_token(uid_t uid)
+/* An access token handle is the id of the user it stands for, as Mono's WindowsIdentity reads a token. */
+static void *token_of(uid_t uid)
 {
-	token_t *token = malloc(sizeof(token_t));
-	if (token) {
-		token->magic = TOKEN_MAGIC;
-		token->uid = uid;
-	}
-	return token;
+	return (void *)(uintptr_t)uid;
 }
 
-static token_t *as_token(void *handle)
+static uid_t uid_of(void *token)
 {
-	token_t *token = handle;
-	return (token && token->magic == TOKEN_MAGIC) ? token : NULL;
+	return (uid_t)(uintptr_t)token;
 }
 
 static BOOL fail(int error)
@@ -65,26 +54,21 @@ static BOOL fail(int error)
 BOOL OpenProcessToken(void *process, DWORD desired_access, void **token)
 {
 	(void)process; (void)desired_access;
-	*token = new_token(geteuid());
-	return *token ? 1 : fail(ENOMEM);
+	*token = token_of(geteuid());
+	return 1;
 }
 
 BOOL DuplicateToken(void *existing, int impersonation_level, void **duplicate)
 {
-	token_t *token = as_token(existing);
 	(void)impersonation_level;
-	if (!token)
-		return fail(ERROR_INVALID_HANDLE);
-	*duplicate = new_token(token->uid);
-	return *duplicate ? 1 : fail(ENOMEM);
+	*duplicate = existing;
+	return 1;
 }
 
 BOOL GetTokenInformation(void *handle, int information_class, void *information, DWORD length, DWORD *return_length)
 {
-	token_t *token = as_token(handle);
+	uid_t uid = uid_of(handle);
 	DWORD needed;
-	if (!token)
-		return fail(ERROR_INVALID_HANDLE);
 
 	switch (information_class) {
 	case TokenElevationType:
@@ -109,10 +93,10 @@ BOOL GetTokenInformation(void *handle, int information_class, void *information,
 		*(DWORD *)information = TokenElevationTypeDefault;
 		break;
 	case TokenElevation:
-		*(DWORD *)information = token->uid == 0;
+		*(DWORD *)information = uid == 0;
 		break;
 	case TokenLinkedToken:
-		*(void **)information = new_token(token->uid);
+		*(void **)information = handle;
 		break;
 	case TokenIntegrityLevel: {
 		mandatory_label_t *label = information;
@@ -121,7 +105,7 @@ BOOL GetTokenInformation(void *handle, int information_class, void *information,
 		sid->revision = 1;
 		sid->count = 1;
 		memcpy(sid->authority, mandatory_label_authority, sizeof(sid->authority));
-		sid->sub_authority[0] = token->uid == 0 ? SECURITY_MANDATORY_HIGH_RID : SECURITY_MANDATORY_MEDIUM_RID;
+		sid->sub_authority[0] = uid == 0 ? SECURITY_MANDATORY_HIGH_RID : SECURITY_MANDATORY_MEDIUM_RID;
 		label->sid = sid;
 		label->attributes = 0x20; /* SE_GROUP_INTEGRITY */
 		break;
@@ -135,13 +119,10 @@ DWORD *GetSidSubAuthority(void *sid, DWORD sub_authority)
 	return &((sid_t *)sid)->sub_authority[sub_authority];
 }
 
+/* A token handle holds nothing to free. */
 BOOL CloseHandle(void *handle)
 {
-	token_t *token = as_token(handle);
-	if (!token)
-		return fail(ERROR_INVALID_HANDLE);
-	token->magic = 0;
-	free(token);
+	(void)handle;
 	return 1;
 }
 
