@@ -174,10 +174,6 @@ namespace BurnStandIn
                     {
                         hr = this.Register(executed);
                     }
-                    if (!Succeeded(hr))
-                    {
-                        this.Rollback(executed);
-                    }
                 }
             }
             catch (Exception ex)
@@ -186,6 +182,9 @@ namespace BurnStandIn
                 // an errno, no failure code, into some I/O exceptions' HResult).
                 this.Log(LogLevel.Error, "Apply failed. " + ex.Message);
                 hr = ex.HResult < 0 ? ex.HResult : HresultFromWin32(ERROR_INSTALL_FAILURE);
+            }
+            if (!Succeeded(hr))
+            {
                 this.Rollback(executed);
             }
             this.Log(LogLevel.Standard, string.Format("Apply complete: 0x{0:X8}.", hr));
