@@ -15,12 +15,12 @@ namespace draraLix.Welding.Setup.Tests
 
         private static string Address => "127.0.0.1," + Server.Port;
 
-        private static ConnectionTesterEventArgs Test(string user, string password)
+        private static ConnectionTesterEventArgs Test(string user, string password, bool schemaLogin = true)
         {
             var setup = new ServerSetup
             {
                 ServerAddress = Address, DatabaseName = "Welding", UserName = user, Password = password,
-                InstallSchema = true, UserNameForSchemaInstall = user, PasswordForSchemaInstall = password,
+                InstallSchema = true, UserNameForSchemaInstall = schemaLogin ? user : null, PasswordForSchemaInstall = schemaLogin ? password : null,
             };
             var tester = new ConnectionTester(setup);
             ConnectionTesterEventArgs result = null;
@@ -38,6 +38,8 @@ namespace draraLix.Welding.Setup.Tests
         {
             ConnectionTesterEventArgs result = Test("welding", "Welding-1");
 
+            Assert.True(result.Success, result.ErrorMessage);
+            result = Test("welding", "Welding-1", schemaLogin: false);
             Assert.True(result.Success, result.ErrorMessage);
         }
 

@@ -21,6 +21,10 @@ namespace draraLix.Welding.Setup.Tests
             {
                 Assert.True(File.Exists(Path.Combine(layout, file)), file + " was not laid out");
             }
+            string bundle = SetupRun.CopyBundle();
+            string state = SetupRun.NewStateFolder();
+            Assert.Equal(0, SetupRun.RunProcessIn(bundle, state, "/layout", "/quiet"));
+            Assert.Contains("Layout into " + bundle, File.ReadAllText(Path.Combine(state, "setup.log")));
         }
 
         [Fact]
@@ -55,7 +59,9 @@ namespace draraLix.Welding.Setup.Tests
                     .Save(Path.Combine(bundle, "feed.xml"));
             }
 
-            using (var run = new SetupRun(SetupRun.NewStateFolder(), bundle, new string[0]))
+            string state = SetupRun.NewStateFolder();
+            SetupRun.Register(state, "0.5.0.0", false);
+            using (var run = new SetupRun(state, bundle, new string[0]))
             {
                 run.WaitForPage<InstallIntroPage>();
                 SetupRun.WaitFor(() => run.Application.UpdateState == expected, expected.ToString());

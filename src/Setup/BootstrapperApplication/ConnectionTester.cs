@@ -216,8 +216,8 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
 				// Copy command properties from the able that executed APP command
 				_commands[INSTALL_COMMAND_INDEX].CopySettingsFrom(_commands[APP_COMMAND_INDEX]);
 				// Make sure that we run under required user name - if any
-				_commands[INSTALL_COMMAND_INDEX].UserName = this.UserNameForSchemaInstall;
-				_commands[INSTALL_COMMAND_INDEX].Password = this.PasswordForSchemaInstall;
+				_commands[INSTALL_COMMAND_INDEX].UserName = this.UserNameForSchemaInstall ?? _commands[APP_COMMAND_INDEX].UserName;
+				_commands[INSTALL_COMMAND_INDEX].Password = this.PasswordForSchemaInstall ?? _commands[APP_COMMAND_INDEX].Password;
 			}
 		}
 

@@ -36,7 +36,7 @@
           // Build the path to the license rtf file for the current UI culture.
           // Example: License.en-US.rtf
           string rtfFileName = string.Format("License.{0}.rtf", 
-            System.Globalization.CultureInfo.CurrentCulture.Name);
+            System.Globalization.CultureInfo.CurrentUICulture.Name);
 
 
           // The license file is in the same directory as the bundle executable.

@@ -157,7 +157,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
         private void ConnectionTester_TestFinished(object sender, ConnectionTesterEventArgs e) {
             bool relevant = false;
             lock (_locker) {
-                if (_connectionTester != null) { //removed for cancellation
+                if (_connectionTester != null && sender == _connectionTester) { //removed for cancellation, or replaced by a newer test
                     _connectionTester.TestFinished -= new EventHandler<ConnectionTesterEventArgs>(ConnectionTester_TestFinished);
                     _connectionTester = null;
                     relevant = true;

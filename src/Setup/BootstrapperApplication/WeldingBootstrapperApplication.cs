@@ -667,7 +667,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                 case RelationType.Upgrade: type = PackageType.BundleUpgrade; break;
             }
 
-            if (type != PackageType.Unknown)
+            if (type != PackageType.Unknown && !this._bundle.Packages.Contains(args.ProductCode))
             {
                 this._bundle.Packages.Add(new Package()
                 {
