@@ -27,7 +27,7 @@ namespace draraLix.Security.Uac
 
 		public static void RestartProcessElevated()
 		{
-			RestartProcessElevated(string.Empty);
+			StartProcessElevated(Assembly.GetCallingAssembly().Location, string.Empty);
 		}
 		public static void RestartProcessElevated(string arguments)
 		{
@@ -97,9 +97,11 @@ namespace draraLix.Security.Uac
 					if (hTokenToCheck == null && !NativeMethods.DuplicateToken(hToken, SECURITY_IMPERSONATION_LEVEL.SecurityIdentification, out hTokenToCheck))
 						throw new Win32Exception();
 
-					WindowsIdentity identity = new WindowsIdentity(hTokenToCheck.DangerousGetHandle());
-					WindowsPrincipal principal = new WindowsPrincipal(identity);
-					fInAdminGroup = principal.IsInRole(WindowsBuiltInRole.Administrator);
+					using (WindowsIdentity identity = new WindowsIdentity(hTokenToCheck.DangerousGetHandle()))
+					{
+						WindowsPrincipal principal = new WindowsPrincipal(identity);
+						fInAdminGroup = principal.IsInRole(WindowsBuiltInRole.Administrator);
+					}
 				}
 				finally
 				{
@@ -139,9 +141,11 @@ namespace draraLix.Security.Uac
 			get
 			{
 				// Check for the Administrators group.
-				WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
-				WindowsPrincipal principal = new WindowsPrincipal(currentIdentity);
-				return principal.IsInRole(WindowsBuiltInRole.Administrator);
+				using (WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent())
+				{
+					WindowsPrincipal principal = new WindowsPrincipal(currentIdentity);
+					return principal.IsInRole(WindowsBuiltInRole.Administrator);
+				}
 			}
 		}
 
