@@ -59,9 +59,7 @@ namespace draraLix.Welding.Setup.Tests
                     .Save(Path.Combine(bundle, "feed.xml"));
             }
 
-            string state = SetupRun.NewStateFolder();
-            SetupRun.Register(state, "0.5.0.0", false);
-            using (var run = new SetupRun(state, bundle, new string[0]))
+            using (var run = new SetupRun(SetupRun.NewStateFolder(), bundle, new string[0]))
             {
                 run.WaitForPage<InstallIntroPage>();
                 SetupRun.WaitFor(() => run.Application.UpdateState == expected, expected.ToString());

@@ -188,6 +188,9 @@ namespace draraLix.Welding.Setup.Tests
 
         public static int RunProcessIn(string bundleFolder, string stateFolder, params string[] args)
         {
+            // This process keeps a connection to the X server open: the server resets when its last
+            // client leaves, and a run that connects during a reset cannot open the display.
+            GC.KeepAlive(Screen.PrimaryScreen);
             var start = new ProcessStartInfo("mono", "Setup.exe /log \"" + Path.Combine(stateFolder, "setup.log") + "\" " + string.Join(" ", args))
             {
                 WorkingDirectory = bundleFolder,
