@@ -5,7 +5,7 @@ using draraLix.Welding.Setup.BootstrapperApplication.Resources;
 
 namespace draraLix.Welding.Setup.BootstrapperApplication
 {
-    public class ServerSetupPage : draraLix.Welding.Setup.BootstrapperApplication.BasePage
+    public class ServerSetupPage : BasePage
     {
         #region Controls
         private System.Windows.Forms.Button nextButton;
@@ -85,7 +85,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             // init some default values for the server login page
             try {
                 // init with \SQLSERVER on current machine
-                serverTextBox.Text = System.Environment.MachineName + "\\SQLSERVER";
+                serverTextBox.Text = Environment.MachineName + "\\SQLSERVER";
             }
             catch {
                 ; // ignore any error
@@ -133,7 +133,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                 success = true;
             }
             catch (Exception ex) {
-                MessageBox.Show(Wizard.MessageBoxOwner, ex.Message, draraLix.Welding.Setup.BootstrapperApplication.Resources.Messages.Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Wizard.MessageBoxOwner, ex.Message, Messages.Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             if (success) {
                 if (_testStatus != TestStatus.Passed) {
@@ -158,7 +158,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             bool relevant = false;
             lock (_locker) {
                 if (_connectionTester != null && sender == _connectionTester) { //removed for cancellation, or replaced by a newer test
-                    _connectionTester.TestFinished -= new EventHandler<ConnectionTesterEventArgs>(ConnectionTester_TestFinished);
+                    _connectionTester.TestFinished -= ConnectionTester_TestFinished;
                     _connectionTester = null;
                     relevant = true;
                 }
@@ -175,7 +175,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             // The handler is hooked before Start so a quick finish is not missed.
             _connectionTester = new ConnectionTester(BootstrapperApplication.ServerSetup);
             _connectionTester.TestFinished += ConnectionTester_TestFinished;
-            connectTestButton.Text = Resources.Messages.Cancel;
+            connectTestButton.Text = Messages.Cancel;
             connectTestBar.Visible = true;
             // Clearing here resets the status to NotAvail, so Next warns until this test reports
             // back.

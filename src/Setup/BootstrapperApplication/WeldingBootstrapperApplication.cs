@@ -403,7 +403,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
         /// </summary>
         private void DoApply()
         {
-            this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.Applying;
+            this.InstallationState = InstallationState.Applying;
 
             if (this.License != null)
             {
@@ -425,9 +425,9 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                     this.Engine.StringVariables["WpServerPasswordForSchemaInstall"] = this.ServerSetup.PasswordForSchemaInstall;
                 }
 
-                this.Engine.NumericVariables["WpLicensedGlobalModules"] = (long)this.License.GlobalModuleLicenseMask;
-                this.Engine.NumericVariables["WpLicenseCustomerId"] = (long)this.License.CustomerId;
-                this.Engine.NumericVariables["WpLicensedCustomerModules"] = (long)this.License.CustomerModuleLicenseMask;
+                this.Engine.NumericVariables["WpLicensedGlobalModules"] = this.License.GlobalModuleLicenseMask;
+                this.Engine.NumericVariables["WpLicenseCustomerId"] = this.License.CustomerId;
+                this.Engine.NumericVariables["WpLicensedCustomerModules"] = this.License.CustomerModuleLicenseMask;
             }
 
             this.Engine.Apply(this._mainForm.Handle);
@@ -578,8 +578,8 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                 // the bootstrapper application to offer localized UI for the current user.
                 currentCulture = this.Engine.StringVariables["BACulture"];
                 CultureInfo currentCultureInfo = new CultureInfo(currentCulture);
-                System.Threading.Thread.CurrentThread.CurrentCulture = currentCultureInfo;
-                System.Threading.Thread.CurrentThread.CurrentUICulture = currentCultureInfo;
+                Thread.CurrentThread.CurrentCulture = currentCultureInfo;
+                Thread.CurrentThread.CurrentUICulture = currentCultureInfo;
             }
             catch (Exception ex)
             {
@@ -642,7 +642,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                 this.OnCanceledChanged(EventArgs.Empty);
             }
 
-            this._installationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.Initializing;
+            this._installationState = InstallationState.Initializing;
 
             base.OnDetectBegin(args);
         }
@@ -724,7 +724,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                 // newer version detected (downgrade)
                 if (this._detectedRelatedBundleOperation == RelatedOperation.Downgrade)
                 {
-                    this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.DetectedNewer;
+                    this.InstallationState = InstallationState.DetectedNewer;
                 }
                 else
                 {
@@ -734,15 +734,15 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                     }
                     else if (this._detectedRelatedBundleOperation == RelatedOperation.MajorUpgrade || this._detectedRelatedBundleOperation == RelatedOperation.MinorUpdate)
                     {
-                        this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.DetectedOlder;
+                        this.InstallationState = InstallationState.DetectedOlder;
                     }
                     else if (this._detectedWeldingPackage != WeldingPackageIdentity.Unknown)
                     {
-                        this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.DetectedPresent;
+                        this.InstallationState = InstallationState.DetectedPresent;
                     }
                     else
                     {
-                        this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.DetectedAbsent;
+                        this.InstallationState = InstallationState.DetectedAbsent;
                     }
 
                     // Unless the full UI is shown, automatically plan the requested action (layout is planned above).
@@ -763,7 +763,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             }
             else // detection failed.
             {
-                this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.Failed;
+                this.InstallationState = InstallationState.Failed;
             }
 
             base.OnDetectComplete(args);
@@ -783,7 +783,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             }
             else
             {
-                this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.Failed;
+                this.InstallationState = InstallationState.Failed;
             }
 
             base.OnPlanComplete(args);
@@ -809,11 +809,11 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
 
             if (Hresult.Succeeded(args.Status))
             {
-                this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.Applied;
+                this.InstallationState = InstallationState.Applied;
             }
             else
             {
-                this.InstallationState = draraLix.Welding.Setup.BootstrapperApplication.InstallationState.Failed;
+                this.InstallationState = InstallationState.Failed;
             }
 
             if (Display.Full != this.Command.Display)
@@ -894,7 +894,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             {
                 if (Display.Full == this.Command.Display)
                 {
-                    this.UpdateState = draraLix.Welding.Setup.BootstrapperApplication.UpdateState.Detecting;
+                    this.UpdateState = UpdateState.Detecting;
                 }
             }
         }
@@ -910,12 +910,12 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             if (args.Version > this.Version)
             {
                 this.Engine.SetUpdate(null, args.UpdateLocation, args.Size, UpdateHashType.None, null);
-                this.UpdateState = draraLix.Welding.Setup.BootstrapperApplication.UpdateState.Available;
+                this.UpdateState = UpdateState.Available;
                 args.Result = Result.Ok;
             }
             else if (args.Version <= this.Version)
             {
-                this.UpdateState = draraLix.Welding.Setup.BootstrapperApplication.UpdateState.Current;
+                this.UpdateState = UpdateState.Current;
                 args.Result = Result.Cancel;
             }
         }
@@ -930,13 +930,13 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
             this.Engine.Log(LogLevel.Verbose, String.Format("DetectUpdateEnd: Status=0x{0:X8}", args.Status));
             if (UpdateState.Failed != this.UpdateState && !Hresult.Succeeded(args.Status))
             {
-                this.UpdateState = draraLix.Welding.Setup.BootstrapperApplication.UpdateState.Failed;
+                this.UpdateState = UpdateState.Failed;
                 this.Engine.Log(LogLevel.Verbose, String.Format("Failed to locate an update, status of 0x{0:X8}. Re-detecting with updates disabled.", args.Status));
                 this.Engine.Detect(); // Redetect bundles since we failed our attempt to discover if an update was available.
             }
             else if (UpdateState.None == this.UpdateState || UpdateState.Detecting == this.UpdateState)
             {
-                this.UpdateState = draraLix.Welding.Setup.BootstrapperApplication.UpdateState.Current;
+                this.UpdateState = UpdateState.Current;
             }
         }
     }
