@@ -422,7 +422,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
         /// <param name="e">Additional event args.</param>
         private void BootstrapperApplication_Error(object sender, ErrorEventArgs e)
         {
-            if (e.ErrorCode != 1602 /*User cancelled*/)
+            if (e.ErrorCode != Hresult.ERROR_INSTALL_USEREXIT)
             {
                 // Invoke, not BeginInvoke, because args.Result must be set before this handler
                 // returns to the engine. The lock keeps concurrent errors to one dialog at a time.
