@@ -1,8 +1,6 @@
 using System;
 using System.Xml.Linq;
 
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-
 
 namespace draraLix.Welding.Setup.BootstrapperApplication
 {

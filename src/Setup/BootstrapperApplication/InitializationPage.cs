@@ -1,6 +1,3 @@
-  using System.Windows.Forms;
-
-
   namespace draraLix.Welding.Setup.BootstrapperApplication
   {
     public partial class InitializationPage : BasePage

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using draraLix.Welding.Setup.BootstrapperApplication.Resources;
 

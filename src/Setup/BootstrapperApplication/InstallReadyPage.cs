@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 using draraLix.Security.Uac;
 
 namespace draraLix.Welding.Setup.BootstrapperApplication

@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 using draraLix.Welding.Licensing;
 using draraLix.Welding.Setup.BootstrapperApplication.Resources;
 
