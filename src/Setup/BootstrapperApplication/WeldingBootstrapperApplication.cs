@@ -84,7 +84,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
         private string _probedInstallDir;
 
         /// <summary>
-        /// Flag indicating that the probed jinstall directory is for 64-bit apps.
+        /// Flag indicating that the probed install directory is for 64-bit apps.
         /// </summary>
         private bool _probedInstallDirIs64Bit;
 
@@ -226,7 +226,6 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
 
                 return this._serverSetup;
             }
-            #endregion
         }
 
 
@@ -283,6 +282,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
                 return this._version;
             }
         }
+        #endregion
 
         #region Events
 
@@ -529,7 +529,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
         }
 
         /// <summary>
-        /// Proves the install directory.
+        /// Probes the install directory.
         /// </summary>
         private void ProbeInstallDir()
         {
