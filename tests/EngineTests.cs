@@ -8,7 +8,7 @@ using Xunit;
 
 namespace draraLix.Welding.Setup.Tests
 {
-    public class EngineJobsTests
+    public class EngineTests
     {
         [Fact]
         public void LayoutCopiesTheBundleIntoTheGivenFolder()
