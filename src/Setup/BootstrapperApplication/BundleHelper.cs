@@ -15,8 +15,7 @@ namespace draraLix.Welding.Setup.BootstrapperApplication
 		{
 			string bundlePath = typeof(BundleHelper).Assembly.Location;
 			string bundleDir = Path.GetDirectoryName(bundlePath);
-			string path = Path.Combine(bundleDir, relativePath);
-			return path;
+			return Path.Combine(bundleDir, relativePath);
 		}
 
 		public static WeldingPackageIdentity GetWeldingPackageIdentity(string packageId)
